@@ -1,0 +1,23 @@
+using Foundation;
+using AppKit;
+
+namespace Seltefen
+{
+	[Register ("AppDelegate")]
+	public class AppDelegate : NSApplicationDelegate
+	{
+		public AppDelegate ()
+		{
+		}
+
+		public override void DidFinishLaunching (NSNotification notification)
+		{
+			
+		}
+
+		public override void WillTerminate (NSNotification notification)
+		{
+			
+		}
+	}
+}

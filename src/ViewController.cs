@@ -1,0 +1,259 @@
+using AppKit;
+using Foundation;
+using System.CodeDom.Compiler;
+using System;
+using System.Net;
+using System.IO;
+using System.Threading.Tasks;
+using System.Diagnostics;
+using Security;
+
+namespace Seltefen
+{
+	public partial class ViewController : NSViewController
+	{
+        WebClient webClient = new WebClient();
+        NSPipe pipeOut = new NSPipe();
+        NSTask t = new NSTask();
+        string fdone;
+        string fzip;
+
+        public ViewController (IntPtr handle) : base (handle)
+		{
+		}
+
+        public override void ViewWillAppear()
+        {
+            base.ViewWillAppear();
+        }
+
+        public override void ViewDidLoad()
+        {
+            base.ViewDidLoad();
+
+            // Status labels
+            LoadingSpinner.Hidden = true;
+            BtnBrowser.Enabled = false;
+
+            string ad = Directory.GetCurrentDirectory();
+            fdone = Path.Combine(ad, "seltefen-osx") + "/done";
+            fzip = Path.Combine(ad, "seltefen-osx") + "/all.zip";
+
+            if (!File.Exists(fdone) || !File.Exists(fzip))
+            {
+                // Permission need
+                if (Auth("/bin/sh", "-c", "chmod -R 777 ./seltefen-osx") != 0)
+                {
+                    NSAlert alert = new NSAlert();
+                    alert.AlertStyle = NSAlertStyle.Critical;
+                    alert.InformativeText = "Fehler";
+                    alert.MessageText = "Berechtigung benötigt!";
+                    alert.RunModal();
+                    return;
+                }
+            }
+
+            // Stop running Seltefen processes before starting
+            KillAllProcesses();
+            BtnKillTasks.Activated += (sender, e) =>
+            {
+                KillAllProcesses();
+            };
+
+            // Check for data if exits or auto download
+            if (!File.Exists(fdone) || !File.Exists(fzip))
+            {
+                LoadingSpinner.Hidden = false;
+                LoadingSpinner.StartAnimation(this);
+                UpdateStatusText("Downloade aktuellste Version ...");
+
+                webClient.DownloadProgressChanged += (sender, e) =>
+                {
+                    InvokeOnMainThread(() =>
+                    {
+                        UpdateStatusText("Downloade " + e.ProgressPercentage + "%", false);
+                    });
+                };
+
+                webClient.DownloadFileCompleted += (sender, e) =>
+                {
+                    ExtractAndRun();
+                };
+
+                string rp = ObjCRuntime.Runtime.ResourcesPath;
+                webClient.DownloadFileAsync(
+                    new Uri("https://updates.example/api/update/download?runtime=osx-x64&useinstaller=1"), rp +
+                    "/seltefen-osx/all.zip");
+            }
+            else
+            {
+                ExtractAndRun();
+            }
+
+            BtnBrowser.Activated += (sender, e) =>
+            {
+                NSWorkspace.SharedWorkspace.OpenUrl(new NSUrl("http://localhost:5111"));
+            };
+            
+        }
+
+        // Extract Files
+        void ExtractAndRun()
+        {
+            LoadingSpinner.Hidden = false;
+            LoadingSpinner.StartAnimation(this);
+            UpdateStatusText("Starte Seltefen ...");
+
+            if (!File.Exists(fdone))
+            {
+                UpdateStatusText("Entpacke und installiere Seltefen ...");
+                Auth("/bin/sh", "-c", "chmod -R 777 ./seltefen-osx");
+                Run("/bin/sh", "-c", "cd seltefen-osx && unzip -n -q all.zip && chmod -R 777 . && touch done");
+            }
+
+            // Run async and update data
+            var sb = new System.Text.StringBuilder();
+            Task.Run(async () =>
+            {
+                while (true)
+                {
+                    await Task.Delay(1000);
+                    InvokeOnMainThread(() =>
+                    {
+                        lock (lockobj)
+                        {
+                            UpdateStatusText(sb.ToString(), true, false, true);
+                            sb.Clear();
+                        }
+
+                        // Status
+                        if (LoadingSpinner.Hidden == false)
+                        {
+                            if (TextView1.Value.Contains("Application started"))
+                            {
+                                BtnBrowser.Enabled = true;
+                                LoadingSpinner.Hidden = true;
+                                LoadingSpinner.StopAnimation(this);
+                                UpdateStatusText("Bereit");
+                            }
+                        }
+                    });
+                }
+            });
+
+            // Startup of Seltefen
+            Task.Run(async () =>
+            {
+                while (!File.Exists(fdone))
+                {
+                    InvokeOnMainThread(() =>
+                    {
+                        UpdateStatusText(".", true, false, true);
+                    });
+                    await Task.Delay(3000);
+                }
+
+                Run("/bin/sh", "-c", "cd seltefen-osx && ./start.sh");
+
+                while (true)
+                {
+                    await Task.Delay(5);
+                    string outData = pipeOut.ReadHandle.ReadDataOfLength(2).ToString();
+                    if (outData != null)
+                    {
+                        lock (lockobj)
+                        {
+                            sb.Append(outData);
+                        }
+                    }
+                }
+            });
+        }
+        #region UpdateStatus
+
+        static object lockobj = new object();
+        void UpdateStatusText(string txt, bool append2log = true, bool write2Label = true, bool noNL = false)
+        {
+            if (write2Label) StatusLabel.StringValue = txt;
+
+            if (append2log && !String.IsNullOrEmpty(txt))
+            {
+                if (noNL)
+                    TextView1.Value += txt;
+                else
+                    TextView1.Value += txt + Environment.NewLine;
+
+                var r2 = new Foundation.NSRange(TextView1.Value.Length - 1, 0);
+                TextView1.ScrollRangeToVisible(r2);
+            }
+        }
+
+        // Kill all Seltefen Tasks
+        void KillAllProcesses()
+        {
+            LoadingSpinner.Hidden = false;
+            LoadingSpinner.StartAnimation(this);
+            UpdateStatusText("Beende Seltefen.Launcher falls offen");
+            var l1 = new NSTask();
+            l1.LaunchPath = "/bin/bash";
+            l1.Arguments = new string[] { "-c", "killall Seltefen.Launcher" };
+            l1.Launch();
+            l1.WaitUntilExit();
+            UpdateStatusText("Beende Seltefen.Web falls offen");
+            var l2 = new NSTask();
+            l2.LaunchPath = "/bin/bash";
+            l2.Arguments = new string[] { "-c", "killall Seltefen.Web" };
+            l2.Launch();
+            l2.WaitUntilExit();
+
+            LoadingSpinner.StopAnimation(this);
+            LoadingSpinner.Hidden = true;
+        }
+        #endregion
+        #region Permissions
+
+        static AuthorizationStatus Auth(string launchPath, params string[] launchArgs)
+        {
+            AuthorizationFlags authFlags = 0;
+            using (var auth = Authorization.Create(authFlags))
+            {
+                return (AuthorizationStatus)auth.ExecuteWithPrivileges(launchPath, authFlags, launchArgs);
+            }
+        }
+        #endregion
+
+        #region Helper Commands
+        public string Run(string launchPath, params string[] launchArgs)
+        {
+            string stdErr = string.Empty;
+            try
+            {
+                pipeOut = new NSPipe(); // Reset pipe
+                t = new NSTask();
+                t.LaunchPath = launchPath;
+                t.Arguments = launchArgs;
+                t.StandardOutput = pipeOut;
+                t.Launch();
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("launchctl failed: " + ex);
+                UpdateStatusText("Run fail " + ex.Message + ex.StackTrace);
+            }
+            return stdErr;
+        }
+        #endregion
+
+        public override NSObject RepresentedObject
+        {
+            get
+            {
+                return base.RepresentedObject;
+            }
+            set
+            {
+                base.RepresentedObject = value;
+            }
+        }
+    }
+}
