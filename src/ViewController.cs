@@ -82,7 +82,7 @@ namespace Seltefen
 
                 string rp = ObjCRuntime.Runtime.ResourcesPath;
                 webClient.DownloadFileAsync(
-                    new Uri("https://updates.example/api/update/download?runtime=osx-x64&useinstaller=1"), rp +
+                    new Uri((Environment.GetEnvironmentVariable("SELTEFEN_UPDATES") ?? "https://updates.example") + "/api/update/download?runtime=osx-x64&useinstaller=1"), rp +
                     "/seltefen-osx/all.zip");
             }
             else
@@ -215,7 +215,7 @@ namespace Seltefen
         static AuthorizationStatus Auth(string launchPath, params string[] launchArgs)
         {
             AuthorizationFlags authFlags = 0;
-            using (var auth = Authorization.Create(authFlags))
+            using (var auth = Security.Authorization.Create(authFlags))
             {
                 return (AuthorizationStatus)auth.ExecuteWithPrivileges(launchPath, authFlags, launchArgs);
             }
