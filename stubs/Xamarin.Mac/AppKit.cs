@@ -130,7 +130,7 @@ namespace AppKit
 		public NSButton ()
 		{
 			Control = new Button ();
-			Control.Click += (sender, e) => Activated (this, e);
+			Control.Click += (sender, e) => Activated?.Invoke (this, e);
 		}
 
 		public bool Enabled {
@@ -188,7 +188,7 @@ namespace AppKit
 
 		public void RunModal ()
 		{
-			MessageBox.Show (MessageText + "\n\n" + InformativeText, MessageText, MessageBoxButtons.OK, AlertStyle == NSAlertStyle.Critical ? MessageBoxIcon.Error : MessageBoxIcon.None);
+			MessageBox.Show (MessageText + "\n\n" + InformativeText, MessageText, MessageBoxButtons.OK, MessageBoxIcon.Error);
 		}
 	}
 
