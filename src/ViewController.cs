@@ -35,6 +35,7 @@ namespace Seltefen
             LoadingSpinner.Hidden = true;
             BtnBrowser.Enabled = false;
 
+            Directory.SetCurrentDirectory(ObjCRuntime.Runtime.ResourcesPath);
             string ad = Directory.GetCurrentDirectory();
             fdone = Path.Combine(ad, "seltefen-osx") + "/done";
             fzip = Path.Combine(ad, "seltefen-osx") + "/all.zip";
@@ -42,7 +43,7 @@ namespace Seltefen
             if (!File.Exists(fdone) || !File.Exists(fzip))
             {
                 // Permission need
-                if (Auth("/bin/sh", "-c", "chmod -R 777 ./seltefen-osx") != 0)
+                if (Auth("/bin/sh", "-c", "chown -R \"$0\" ./seltefen-osx", Environment.UserName) != 0)
                 {
                     NSAlert alert = new NSAlert();
                     alert.AlertStyle = NSAlertStyle.Critical;
@@ -77,6 +78,12 @@ namespace Seltefen
 
                 webClient.DownloadFileCompleted += (sender, e) =>
                 {
+                    if (e.Error != null)
+                    {
+                        LoadingSpinner.Hidden = true;
+                        UpdateStatusText("Download fehlgeschlagen: " + e.Error.Message);
+                        return;
+                    }
                     ExtractAndRun();
                 };
 
@@ -107,8 +114,8 @@ namespace Seltefen
             if (!File.Exists(fdone))
             {
                 UpdateStatusText("Entpacke und installiere Seltefen ...");
-                Auth("/bin/sh", "-c", "chmod -R 777 ./seltefen-osx");
-                Run("/bin/sh", "-c", "cd seltefen-osx && unzip -n -q all.zip && chmod -R 777 . && touch done");
+                Auth("/bin/sh", "-c", "chown -R \"$0\" ./seltefen-osx", Environment.UserName);
+                Run("/bin/sh", "-c", "cd seltefen-osx && unzip -n -q all.zip && chmod -R 755 . && touch done");
             }
 
             // Run async and update data

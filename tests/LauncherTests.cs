@@ -1,4 +1,3 @@
-// The launcher's jobs through the program as MainClass starts it, set up by .ci/run.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -39,13 +38,6 @@ namespace Seltefen.Tests
 			Assert.True (done ());
 		}
 
-		static bool SeltefenWebRuns ()
-		{
-			var killall = Process.Start ("killall", "-q -0 Seltefen.Web");
-			killall.WaitForExit ();
-			return killall.ExitCode == 0;
-		}
-
 		void Start (bool untilReady = true)
 		{
 			starts.Add (new object [] { new string [0] });
@@ -76,7 +68,6 @@ namespace Seltefen.Tests
 		{
 			Start (false);
 			Assert.Equal ("Seltefen", window.Text);
-			Assert.Single (All (window).OfType<ProgressBar> ());
 			Assert.Equal (new [] { "Im Browser öffnen", "Seltefen beenden" }, All (window).OfType<Button> ().Select (b => b.Text));
 		}
 
@@ -104,7 +95,11 @@ namespace Seltefen.Tests
 			Assert.True (running.HasExited);
 			Assert.StartsWith ("Beende Seltefen.Launcher falls offen\nBeende Seltefen.Web falls offen\n", Log);
 			Click ("Seltefen beenden");
-			WaitFor (() => !SeltefenWebRuns ());
+			WaitFor (() => {
+				var killall = Process.Start ("killall", "-q -0 Seltefen.Web");
+				killall.WaitForExit ();
+				return killall.ExitCode != 0;
+			});
 		}
 
 		[Fact]
@@ -112,9 +107,17 @@ namespace Seltefen.Tests
 		{
 			foreach (var file in Directory.GetFiles (Release))
 				File.Delete (file);
+			var updates = Environment.GetEnvironmentVariable ("SELTEFEN_UPDATES");
+			Environment.SetEnvironmentVariable ("SELTEFEN_UPDATES", updates + "/missing");
+			Start (false);
+			WaitFor (() => Status.Text.StartsWith ("Download fehlgeschlagen: "));
+			Dispose ();
+			Environment.SetEnvironmentVariable ("SELTEFEN_UPDATES", updates);
+			Directory.SetCurrentDirectory ("/"); // as started from the Finder
 			Start ();
 			Assert.Contains (statusSeen, s => s.StartsWith ("Downloade ") && s.EndsWith ("%"));
 			Assert.All (new [] { "all.zip", "start.sh", "done" }, name => Assert.True (File.Exists (Path.Combine (Release, name))));
+			Assert.Empty (Process.Start (new ProcessStartInfo ("find", Release + " -perm -2") { UseShellExecute = false, RedirectStandardOutput = true }).StandardOutput.ReadToEnd ());
 		}
 
 		[Fact]

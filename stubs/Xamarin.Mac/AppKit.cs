@@ -17,11 +17,9 @@ namespace AppKit
 	{
 		public static void Init ()
 		{
-			Directory.SetCurrentDirectory (Runtime.ResourcesPath);
 		}
 
-		// Builds the window of Main.storyboard: an object of the class registered under each customClass,
-		// each view a control at its frame, each outlet set; then runs it.
+		// Builds and runs the window of Main.storyboard.
 		public static void Main (string[] args)
 		{
 			var registered = typeof (NSApplication).Assembly.GetTypes ().ToLookup (t => t.GetCustomAttribute<RegisterAttribute> ()?.Name);
@@ -196,10 +194,9 @@ namespace AppKit
 	{
 		public static readonly NSWorkspace SharedWorkspace = new NSWorkspace ();
 
-		public bool OpenUrl (NSUrl url)
+		public void OpenUrl (NSUrl url)
 		{
 			Process.Start (new ProcessStartInfo ("xdg-open", url.OriginalString) { UseShellExecute = false });
-			return true;
 		}
 	}
 }

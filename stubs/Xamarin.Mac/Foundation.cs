@@ -26,7 +26,7 @@ namespace Foundation
 	{
 		internal static Control MainThread;
 
-		// Runs on the window's thread and waits, as AppKit's main thread does.
+		// Runs on the window's thread and waits.
 		public void InvokeOnMainThread (Action action)
 		{
 			MainThread.Invoke (action);
@@ -73,7 +73,6 @@ namespace Foundation
 	{
 		internal Stream Stream;
 
-		// Blocks until length bytes have come or the stream has ended.
 		public NSData ReadDataOfLength (int length)
 		{
 			var bytes = new byte [length];
@@ -102,7 +101,6 @@ namespace Foundation
 		public void Launch ()
 		{
 			var pipe = StandardOutput as NSPipe;
-			// each argument quoted whole
 			var arguments = string.Join (" ", Arguments.Select (a => "\"" + a.Replace ("\\", "\\\\").Replace ("\"", "\\\"") + "\""));
 			process = Process.Start (new ProcessStartInfo (LaunchPath, arguments) { UseShellExecute = false, RedirectStandardOutput = pipe != null });
 			if (pipe != null)
