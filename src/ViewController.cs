@@ -1,11 +1,9 @@
 using AppKit;
 using Foundation;
-using System.CodeDom.Compiler;
 using System;
 using System.Net;
 using System.IO;
 using System.Threading.Tasks;
-using System.Diagnostics;
 using Security;
 
 namespace Seltefen
@@ -87,9 +85,8 @@ namespace Seltefen
                     ExtractAndRun();
                 };
 
-                string rp = ObjCRuntime.Runtime.ResourcesPath;
                 webClient.DownloadFileAsync(
-                    new Uri((Environment.GetEnvironmentVariable("SELTEFEN_UPDATES") ?? "https://updates.example") + "/api/update/download?runtime=osx-x64&useinstaller=1"), rp +
+                    new Uri((Environment.GetEnvironmentVariable("SELTEFEN_UPDATES") ?? "https://updates.example") + "/api/update/download?runtime=osx-x64&useinstaller=1"), ObjCRuntime.Runtime.ResourcesPath +
                     "/seltefen-osx/all.zip");
             }
             else
@@ -190,8 +187,7 @@ namespace Seltefen
                 else
                     TextView1.Value += txt + Environment.NewLine;
 
-                var r2 = new Foundation.NSRange(TextView1.Value.Length - 1, 0);
-                TextView1.ScrollRangeToVisible(r2);
+                TextView1.ScrollRangeToVisible(new NSRange(TextView1.Value.Length - 1, 0));
             }
         }
 
@@ -221,7 +217,7 @@ namespace Seltefen
 
         static AuthorizationStatus Auth(string launchPath, params string[] launchArgs)
         {
-            AuthorizationFlags authFlags = 0;
+            AuthorizationFlags authFlags = AuthorizationFlags.Defaults;
             using (var auth = Security.Authorization.Create(authFlags))
             {
                 return (AuthorizationStatus)auth.ExecuteWithPrivileges(launchPath, authFlags, launchArgs);

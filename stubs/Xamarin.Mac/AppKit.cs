@@ -19,7 +19,6 @@ namespace AppKit
 		{
 		}
 
-		// Builds and runs the window of Main.storyboard.
 		public static void Main (string[] args)
 		{
 			var registered = typeof (NSApplication).Assembly.GetTypes ().ToLookup (t => t.GetCustomAttribute<RegisterAttribute> ()?.Name);
