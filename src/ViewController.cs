@@ -12,7 +12,7 @@ namespace Seltefen
 	{
         WebClient webClient = new WebClient();
         NSPipe pipeOut = new NSPipe();
-        NSTask t = new NSTask();
+        NSTask task = new NSTask();
         string fdone;
         string fzip;
 
@@ -34,9 +34,9 @@ namespace Seltefen
             BtnBrowser.Enabled = false;
 
             Directory.SetCurrentDirectory(ObjCRuntime.Runtime.ResourcesPath);
-            string ad = Directory.GetCurrentDirectory();
-            fdone = Path.Combine(ad, "seltefen-osx") + "/done";
-            fzip = Path.Combine(ad, "seltefen-osx") + "/all.zip";
+            string appDirectory = Directory.GetCurrentDirectory();
+            fdone = Path.Combine(appDirectory, "seltefen-osx") + "/done";
+            fzip = Path.Combine(appDirectory, "seltefen-osx") + "/all.zip";
 
             if (!File.Exists(fdone) || !File.Exists(fzip))
             {
@@ -197,17 +197,17 @@ namespace Seltefen
             LoadingSpinner.Hidden = false;
             LoadingSpinner.StartAnimation(this);
             UpdateStatusText("Beende Seltefen.Launcher falls offen");
-            var l1 = new NSTask();
-            l1.LaunchPath = "/bin/bash";
-            l1.Arguments = new string[] { "-c", "killall Seltefen.Launcher" };
-            l1.Launch();
-            l1.WaitUntilExit();
+            var killLauncher = new NSTask();
+            killLauncher.LaunchPath = "/bin/bash";
+            killLauncher.Arguments = new string[] { "-c", "killall Seltefen.Launcher" };
+            killLauncher.Launch();
+            killLauncher.WaitUntilExit();
             UpdateStatusText("Beende Seltefen.Web falls offen");
-            var l2 = new NSTask();
-            l2.LaunchPath = "/bin/bash";
-            l2.Arguments = new string[] { "-c", "killall Seltefen.Web" };
-            l2.Launch();
-            l2.WaitUntilExit();
+            var killWeb = new NSTask();
+            killWeb.LaunchPath = "/bin/bash";
+            killWeb.Arguments = new string[] { "-c", "killall Seltefen.Web" };
+            killWeb.Launch();
+            killWeb.WaitUntilExit();
 
             LoadingSpinner.StopAnimation(this);
             LoadingSpinner.Hidden = true;
@@ -232,11 +232,11 @@ namespace Seltefen
             try
             {
                 pipeOut = new NSPipe(); // Reset pipe
-                t = new NSTask();
-                t.LaunchPath = launchPath;
-                t.Arguments = launchArgs;
-                t.StandardOutput = pipeOut;
-                t.Launch();
+                task = new NSTask();
+                task.LaunchPath = launchPath;
+                task.Arguments = launchArgs;
+                task.StandardOutput = pipeOut;
+                task.Launch();
             }
             catch (Exception ex)
             {
