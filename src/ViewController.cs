@@ -86,8 +86,7 @@ namespace Seltefen
                 };
 
                 webClient.DownloadFileAsync(
-                    new Uri((Environment.GetEnvironmentVariable("SELTEFEN_UPDATES") ?? "https://updates.example") + "/api/update/download?runtime=osx-x64&useinstaller=1"), ObjCRuntime.Runtime.ResourcesPath +
-                    "/seltefen-osx/all.zip");
+                    new Uri((Environment.GetEnvironmentVariable("SELTEFEN_UPDATES") ?? "https://updates.example") + "/api/update/download?runtime=osx-x64&useinstaller=1"), fzip);
             }
             else
             {
